@@ -47,8 +47,8 @@ public static class Updater
             using var response = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellation);
             response.EnsureSuccessStatusCode();
             var totalBytes = response.Content.Headers.ContentLength ?? -1;
-            await using (var input = await response.Content.ReadAsStreamAsync(cancellation))
-            await using (var output = File.Create(archivePath))
+            using (var input = await response.Content.ReadAsStreamAsync(cancellation))
+            using (var output = File.Create(archivePath))
             {
                 var buffer = new byte[81_920];
                 long downloaded = 0;
