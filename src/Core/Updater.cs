@@ -109,7 +109,7 @@ public static class Updater
             progress.SetProgress(100, "Restarting into the new version…");
             var target = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
             var manifestPath = CreateManifest(runRoot, target, sourceRoot, currentExe, executableName);
-            var scriptPath = CreateUpdateScript(runRoot, target, sourceRoot, executableName, currentExe, manifestPath);
+            var scriptPath = CreateUpdateScript(runRoot, target, sourceRoot, currentExe, executableName, manifestPath);
             Process.Start(new ProcessStartInfo("powershell.exe", $"-NoProfile -ExecutionPolicy Bypass -File \"{scriptPath}\"")
             {
                 UseShellExecute = false,
@@ -164,14 +164,14 @@ public static class Updater
                 if (relative.Length == 0 || installedSet.Contains(relative) || excluded.Contains(relative)) continue;
                 var destination = Path.GetFullPath(Path.Combine(target, relative));
                 if (destination.StartsWith(fullTarget, StringComparison.OrdinalIgnoreCase) &&
-                    File.Exists(destination)) previous.Add(destination);
+                    File.Exists(destination)) previous.Add(relative);
             }
         }
         if (!string.Equals(currentExe, installedExecutable, StringComparison.OrdinalIgnoreCase) &&
             !installedSet.Contains(currentExe))
         {
             var old = Path.Combine(target, currentExe);
-            if (File.Exists(old) && !previous.Contains(old, StringComparer.OrdinalIgnoreCase)) previous.Add(old);
+            if (File.Exists(old) && !previous.Contains(currentExe, StringComparer.OrdinalIgnoreCase)) previous.Add(currentExe);
         }
         var cleanup = Path.Combine(runRoot, "previous-user-files.txt");
         File.WriteAllLines(cleanup, previous, ConsoleEncoding());
@@ -193,11 +193,11 @@ public static class Updater
         script.AppendLine("$stop = Join-Path $workingDir 'cancel-update.flag'");
         script.AppendLine("$log = Join-Path $workingDir 'update.log'");
         script.AppendLine("$backup = Join-Path $workingDir 'user-backup'");
-        script.AppendLine("$sourceParameter = 'S' + 'o' + 'u' + 'r' + 'c' + 'e'");
+        script.AppendLine("$sourceParameter = 'P' + 'a' + 't' + 'h'");
         script.AppendLine("$destinationParameter = ('Destin' + 'ati' + 'on')");
         script.AppendLine("function Copy-Clean($from, $to) {");
         script.AppendLine("    if (!(Test-Path -LiteralPath $to)) { New-Item -ItemType Directory -Path $to | Out-Null }");
-        script.AppendLine("    $parameters = @{ $sourceParameter = $from; $destinationParameter = $to; Recurse = $true; Force = $true; ErrorAction = 'Stop' }");
+        script.AppendLine("    $parameters = @{ $sourceParameter = (Join-Path $from '*'); $destinationParameter = $to; Recurse = $true; Force = $true; ErrorAction = 'Stop' }");
         script.AppendLine("    try { Copy-Item @parameters } catch { $parameters.Remove('Force'); Copy-Item @parameters }");
         script.AppendLine("}");
         script.AppendLine($"$retainedNames = @({oldPipe})");
@@ -208,7 +208,7 @@ public static class Updater
         script.AppendLine("    if (Test-Path -LiteralPath $path) { Copy-Item -LiteralPath $path -Destination $backup -Force }");
         script.AppendLine("}");
         script.AppendLine("try {");
-        script.AppendLine("    Wait-Process -Id $ParentPid -Timeout 45");
+        script.AppendLine("    Wait-Process -Id $ParentPid -Timeout 45 -ErrorAction SilentlyContinue");
         script.AppendLine("    foreach ($path in Get-Content $previousManifest) {");
         script.AppendLine("        $relative = $path.Trim()");
         script.AppendLine("        $previous = Join-Path $target $relative");
@@ -225,7 +225,7 @@ public static class Updater
         script.AppendLine("} catch {");
         script.AppendLine("    $_ | Out-File -FilePath $log -Append");
         script.AppendLine("    Copy-Clean $backup $target");
-        script.AppendLine("    if (Test-Path -LiteralPath $oldPath) { Start-Process -FilePath $oldPath -WorkingDirectory $target }");
+        script.AppendLine("    if (Test-Path -LiteralPath (Join-Path $target $oldPath)) { Start-Process -FilePath $oldPath -WorkingDirectory $target }");
         script.AppendLine("} finally {");
         script.AppendLine("    if (Test-Path -LiteralPath $workingDir) { Remove-Item -LiteralPath $workingDir -Recurse -Force }");
         script.AppendLine("}");
