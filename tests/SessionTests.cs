@@ -1,5 +1,7 @@
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using G_Mouse_Macro;
 using G_Mouse_Macro.Core;
@@ -13,8 +15,33 @@ public class SessionTests
     internal static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
 
+    // Mono's Windows Forms hands every awaited continuation to the thread that made its first control,
+    // as the program's one UI thread: so every test that makes a control runs on this one thread.
+    private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
+        return work;
+    }
+
+    internal static void OnUiThread(Action test)
+    {
+        ExceptionDispatchInfo? failure = null;
+        using var done = new ManualResetEventSlim();
+        UiWork.Add(() =>
+        {
+            try { test(); }
+            catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e); }
+            done.Set();
+        });
+        done.Wait();
+        failure?.Throw();
+    }
+
     [Fact]
-    public void TrayToggleLogsOnAndOffAndChangesTheTrayText()
+    public void TrayToggleLogsOnAndOffAndChangesTheTrayText() => OnUiThread(() =>
     {
         using var form = new MainForm([]);
         form.Show();
@@ -31,7 +58,7 @@ public class SessionTests
         Assert.Equal(2, log.Items.Count);
         Assert.Matches(@"^\[\d\d:\d\d:\d\d\] " + Strings.DiagMacroOn + "$", (string)log.Items[0]);
         Assert.EndsWith(Strings.DiagMacroOff, (string)log.Items[1]);
-    }
+    });
 
     [Fact]
     public void ActiveTimeCountsTriggerIntervalsAndSwitchingOffClosesTheRunningOne()
@@ -77,7 +104,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void TrayStatusAddsABlankExtraWithoutSeparatorAndDisposeHidesTheIcon()
+    public void TrayStatusAddsABlankExtraWithoutSeparatorAndDisposeHidesTheIcon() => OnUiThread(() =>
     {
         var tray = new TrayManager(SystemIcons.Application, "G-Macro");
         var icon = Field<NotifyIcon>(tray, "_tray");
@@ -87,5 +114,5 @@ public class SessionTests
         Assert.Equal(Strings.TrayStatusDisabled + Strings.DashJoin + "AK", icon.Text);
         tray.Dispose();
         Assert.False(icon.Visible);
-    }
+    });
 }

@@ -24,7 +24,7 @@ public class UpdaterTests : IDisposable
         Assert.Equal(newer, Updater.IsNewerVersion(latest, current));
 
     [Fact]
-    public void RefusesAPlainUrlAWrongChecksumAndAPackageWithoutExe()
+    public void RefusesAPlainUrlAWrongChecksumAndAPackageWithoutExe() => SessionTests.OnUiThread(() =>
     {
         Assert.Equal("The update download URL is invalid.", Pump(Updater.DownloadAndStartAsync(null, "http://localhost/update.zip", null, "9.0")));
         using var server = new Server(_root);
@@ -32,10 +32,10 @@ public class UpdaterTests : IDisposable
         Assert.Equal("The downloaded update could not be verified.", Pump(Updater.DownloadAndStartAsync(null, url, "00", "9.0")));
         url = server.Add("docs.zip", new() { ["readme.txt"] = "new" });
         Assert.Equal("The downloaded update did not contain a valid executable.", Pump(Updater.DownloadAndStartAsync(null, url, null, "9.0")));
-    }
+    });
 
     [Fact]
-    public void UpdateReplacesTheFilesKeepsConfigAndStartsTheNewExecutable()
+    public void UpdateReplacesTheFilesKeepsConfigAndStartsTheNewExecutable() => SessionTests.OnUiThread(() =>
     {
         var target = Directory.CreateDirectory(Path.Combine(_root, "target")).FullName;
         File.WriteAllText(Path.Combine(target, TestExe), "old");
@@ -47,10 +47,10 @@ public class UpdaterTests : IDisposable
         Assert.Equal("new", File.ReadAllText(Path.Combine(target, "GMacro.exe")));
         Assert.Equal("mine", File.ReadAllText(Path.Combine(target, "config.json")));
         Assert.False(File.Exists(Path.Combine(target, TestExe)), "the previous version's executable stayed");
-    }
+    });
 
     [Fact]
-    public void FailedCopyRestoresConfigAndRestartsTheOldExecutable()
+    public void FailedCopyRestoresConfigAndRestartsTheOldExecutable() => SessionTests.OnUiThread(() =>
     {
         var target = Directory.CreateDirectory(Path.Combine(_root, "target")).FullName;
         File.WriteAllText(Path.Combine(target, TestExe), "old");
@@ -61,7 +61,7 @@ public class UpdaterTests : IDisposable
 
         Assert.Equal([TestExe], started);
         Assert.Equal("mine", File.ReadAllText(Path.Combine(target, "config.json")));
-    }
+    });
 
     // Downloads the package through the updater with a powershell.exe on PATH that only notes the
     // script, then runs that script with pwsh against the given folder, not this test's own; its
@@ -96,7 +96,8 @@ public class UpdaterTests : IDisposable
     // The updater's awaits come back to the thread that made its window, as in the program.
     private static T Pump<T>(Task<T> task)
     {
-        while (!task.IsCompleted) Application.DoEvents();
+        for (var until = DateTime.Now.AddMinutes(2); !task.IsCompleted; Application.DoEvents())
+            Assert.True(DateTime.Now < until, "the update did not finish");
         return task.Result;
     }
 
