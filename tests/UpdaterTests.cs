@@ -108,7 +108,8 @@ public class UpdaterTests : IDisposable
         return process.Id;
     }
 
-    // stubs/https-server.py serving a folder of package zips, each holding one folder.
+    // stubs/https-server.py serving a folder of package zips, each holding one folder with a non-ASCII
+    // name, so that the install script's paths are not ASCII, as under a user folder such as C:\Users\Jürgen.
     private sealed class Server : IDisposable
     {
         private readonly string _www;
@@ -135,7 +136,7 @@ public class UpdaterTests : IDisposable
         {
             using (var zip = new ZipArchive(File.Create(Path.Combine(_www, name)), ZipArchiveMode.Create))
                 foreach (var file in files)
-                    using (var writer = new StreamWriter(zip.CreateEntry("GMacro-9.0/" + file.Key).Open()))
+                    using (var writer = new StreamWriter(zip.CreateEntry("GMacro-9.0-ü/" + file.Key).Open()))
                         writer.Write(file.Value);
             return _url + name;
         }

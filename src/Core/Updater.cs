@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Runtime.Versioning;
@@ -130,19 +129,6 @@ public static class Updater
         }
     }
 
-    private static Encoding ConsoleEncoding()
-    {
-        try
-        {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            return Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
-        }
-        catch
-        {
-            return Encoding.ASCII;
-        }
-    }
-
     private static string CreateManifest(string runRoot, string target, string source, string currentExe, string installedExecutable)
     {
         var excluded = new HashSet<string>(RetainedUserFiles, StringComparer.OrdinalIgnoreCase) { ManifestFileName };
@@ -174,7 +160,7 @@ public static class Updater
             if (File.Exists(old) && !previous.Contains(currentExe, StringComparer.OrdinalIgnoreCase)) previous.Add(currentExe);
         }
         var cleanup = Path.Combine(runRoot, "previous-user-files.txt");
-        File.WriteAllLines(cleanup, previous, ConsoleEncoding());
+        File.WriteAllLines(cleanup, previous, Encoding.UTF8);
         return cleanup;
     }
 
@@ -230,7 +216,7 @@ public static class Updater
         script.AppendLine("    if (Test-Path -LiteralPath $workingDir) { Remove-Item -LiteralPath $workingDir -Recurse -Force }");
         script.AppendLine("}");
         var scriptPath = Path.Combine(runRoot, "apply-update.ps1");
-        File.WriteAllText(scriptPath, script.ToString(), ConsoleEncoding());
+        File.WriteAllText(scriptPath, script.ToString(), Encoding.UTF8);
         return scriptPath;
     }
 
