@@ -166,7 +166,7 @@ public static class Updater
 
     private static string CreateUpdateScript(string runRoot, string target, string source, string oldExe, string newExe, string previousManifest)
     {
-        var oldPipe = string.Join(string.Empty, RetainedUserFiles.Select(item => "'" + item + "'"));
+        var retainedNames = string.Join(string.Empty, RetainedUserFiles.Select(item => "'" + item + "'"));
         var script = new StringBuilder();
         script.AppendLine("$ErrorActionPreference = 'Stop'");
         script.AppendLine($"$target = '{EscapeArgument(target)}'");
@@ -186,7 +186,7 @@ public static class Updater
         script.AppendLine("    $parameters = @{ $sourceParameter = (Join-Path $from '*'); $destinationParameter = $to; Recurse = $true; Force = $true; ErrorAction = 'Stop' }");
         script.AppendLine("    try { Copy-Item @parameters } catch { $parameters.Remove('Force'); Copy-Item @parameters }");
         script.AppendLine("}");
-        script.AppendLine($"$retainedNames = @({oldPipe})");
+        script.AppendLine($"$retainedNames = @({retainedNames})");
         script.AppendLine("if (Test-Path -LiteralPath $backup) { Remove-Item -LiteralPath $backup -Recurse -Force }");
         script.AppendLine("New-Item -ItemType Directory -Path $backup | Out-Null");
         script.AppendLine("foreach ($name in $retainedNames) {");
