@@ -98,8 +98,8 @@ public static class Updater
                 if (gmacro is not null) executableName = Path.GetFileName(gmacro);
                 else
                 {
-                    var otherExecutables = new HashSet<string>(["dotnet.exe"], StringComparer.OrdinalIgnoreCase);
-                    var other = files.FirstOrDefault(p => !otherExecutables.Contains(Path.GetFileName(p)));
+                    var ignoredExecutables = new HashSet<string>(["dotnet.exe"], StringComparer.OrdinalIgnoreCase);
+                    var other = files.FirstOrDefault(p => !ignoredExecutables.Contains(Path.GetFileName(p)));
                     if (other is null) return "The downloaded update did not contain the GMacro executable.";
                     executableName = Path.GetFileName(other);
                 }
