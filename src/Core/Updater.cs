@@ -107,8 +107,8 @@ public static class Updater
 
             progress.SetProgress(100, "Restarting into the new version…");
             var target = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            var manifestPath = CreateManifest(runRoot, target, sourceRoot, currentExe, executableName);
-            var scriptPath = CreateUpdateScript(runRoot, target, sourceRoot, currentExe, executableName, manifestPath);
+            var previousFilesPath = CreateManifest(runRoot, target, sourceRoot, currentExe, executableName);
+            var scriptPath = CreateUpdateScript(runRoot, target, sourceRoot, currentExe, executableName, previousFilesPath);
             Process.Start(new ProcessStartInfo("powershell.exe", $"-NoProfile -ExecutionPolicy Bypass -File \"{scriptPath}\"")
             {
                 UseShellExecute = false,
@@ -164,7 +164,7 @@ public static class Updater
         return cleanup;
     }
 
-    private static string CreateUpdateScript(string runRoot, string target, string source, string oldExe, string newExe, string previousManifest)
+    private static string CreateUpdateScript(string runRoot, string target, string source, string oldExe, string newExe, string previousFiles)
     {
         var retainedNames = string.Join(string.Empty, RetainedUserFiles.Select(item => "'" + item + "'"));
         var script = new StringBuilder();
@@ -174,7 +174,7 @@ public static class Updater
         script.AppendLine($"$workingDir = '{EscapeArgument(runRoot)}'");
         script.AppendLine($"$oldPath = '{EscapeArgument(oldExe)}'");
         script.AppendLine($"$newPath = '{EscapeArgument(newExe)}'");
-        script.AppendLine($"$previousManifest = '{EscapeArgument(previousManifest)}'");
+        script.AppendLine($"$previousFiles = '{EscapeArgument(previousFiles)}'");
         script.AppendLine($"$ParentPid = '{Environment.ProcessId}'");
         script.AppendLine("$stop = Join-Path $workingDir 'cancel-update.flag'");
         script.AppendLine("$log = Join-Path $workingDir 'update.log'");
@@ -195,7 +195,7 @@ public static class Updater
         script.AppendLine("}");
         script.AppendLine("try {");
         script.AppendLine("    Wait-Process -Id $ParentPid -Timeout 45 -ErrorAction SilentlyContinue");
-        script.AppendLine("    foreach ($path in Get-Content $previousManifest) {");
+        script.AppendLine("    foreach ($path in Get-Content $previousFiles) {");
         script.AppendLine("        $relative = $path.Trim()");
         script.AppendLine("        $previous = Join-Path $target $relative");
         script.AppendLine("        if ($previous.StartsWith(((Resolve-Path $target).Path), [StringComparison]::OrdinalIgnoreCase) -and (Test-Path -LiteralPath $previous)) {");
