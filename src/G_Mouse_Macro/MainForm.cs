@@ -24,7 +24,6 @@ namespace G_Mouse_Macro
             Text = "G-Macro";
             ClientSize = new Size(480, 320);
             _log.Dock = DockStyle.Fill;
-            foreach (var entry in _stats.Entries) _log.Items.Add(entry);
             _stats.EntryAdded += entry => BeginInvoke(() => _log.Items.Add(entry));
             Controls.Add(_log);
 
